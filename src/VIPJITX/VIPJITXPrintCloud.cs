@@ -169,7 +169,7 @@ namespace EWaybillPrintEx.VIPJITX
             printSuccessCallback(false, "打印发生异常：" + e.Exception.ToString(), null);
         }
 
-        private void WebSocket_Error(object sender, ErrorEventArgs e)
+        private void WebSocket_Error(object sender, SuperSocket.ClientEngine.ErrorEventArgs e)
         {
             if (e.Exception is System.Net.Sockets.SocketException)
             {
