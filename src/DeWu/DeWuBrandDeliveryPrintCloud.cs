@@ -43,7 +43,7 @@ namespace EWaybillPrintEx.DeWu
         public bool isOpen = false;
 
         /// <summary>
-        /// Used only if the ini key XiaoHongShuUrl is empty.
+        /// Used only if the ini key DeWuUrl is empty.
         /// </summary>
         private string exUrl = "ws://127.0.0.1:23825";
 
@@ -245,7 +245,7 @@ namespace EWaybillPrintEx.DeWu
             if (_webSocket == null)
             {
                 //从ini中读取接口的地址
-                string url = Tool.ReadIni("CaiNiaoPrintEx", "CaiNiaoPrintEx", "XiaoHongShuUrl");
+                string url = Tool.ReadIni("CaiNiaoPrintEx", "CaiNiaoPrintEx", "DeWuUrl");
                 if (!string.IsNullOrWhiteSpace(url))
                 {
                     exUrl = url;
