@@ -45,7 +45,7 @@ namespace EWaybillPrintEx.VIPJIT
         /// <summary>
         /// Used only when the ini key VIPJITUrl is empty or whitespace.
         /// </summary>
-        private string exUrl = "ws://127.0.0.1:12233";
+        private static string exUrl = "ws://127.0.0.1:12233";
 
         #endregion
 

@@ -46,7 +46,7 @@ namespace EWaybillPrintEx.VIPJITX
         /// Default port is the same as VIPJIT; both connect to one helper unless the ini keys
         /// differ.
         /// </summary>
-        private string exUrl = "ws://127.0.0.1:12233";
+        private static string exUrl = "ws://127.0.0.1:12233";
 
         #endregion
 
