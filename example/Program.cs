@@ -54,7 +54,9 @@ namespace EWaybillPrintEx.Example
             }
             done.WaitOne();
             printCloud.Close();
-            // Ends at once: a plain return lets Mono's shutdown trip over the socket's close timer.
+            // Lets the close handshake end, then ends at once: a plain return can trip Mono's
+            // shutdown over the socket's close timer.
+            Thread.Sleep(100);
             Environment.Exit(0);
         }
     }
