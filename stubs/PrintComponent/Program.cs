@@ -26,18 +26,15 @@ namespace PrintComponent
         /// <summary>
         /// Starts one server per kind=port pair; write gets "kind job" for each job received.
         /// </summary>
-        public static List<WebSocketServer> Start(IEnumerable<string> kindPorts, Action<string> write)
+        public static void Start(IEnumerable<string> kindPorts, Action<string> write)
         {
-            List<WebSocketServer> servers = new List<WebSocketServer>();
             foreach (string kindPort in kindPorts)
             {
                 string[] pair = kindPort.Split('=');
                 WebSocketServer server = new WebSocketServer(IPAddress.Loopback, int.Parse(pair[1]));
                 server.AddWebSocketService<Component>("/", component => { component.kind = pair[0]; component.write = write; });
                 server.Start();
-                servers.Add(server);
             }
-            return servers;
         }
 
         /// <summary>
