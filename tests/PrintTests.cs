@@ -1,8 +1,10 @@
+using EWaybillPrintEx.DeWu;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace EWaybillPrintEx.Tests
@@ -91,6 +93,20 @@ namespace EWaybillPrintEx.Tests
             reply.Wait();
             Assert.False(reply.status);
             Assert.Equal(message, reply.message);
+        }
+
+        [Fact]
+        public void DeWuPageFailureIsNotFollowedBySuccess()
+        {
+            // The page reports a failure through showMessage while WaitPrintResult waits.
+            List<bool> statuses = new List<bool>();
+            DeWuBrandDeliveryPrintCloud deWu = new DeWuBrandDeliveryPrintCloud { printSuccessCallback = (status, message, previewAddress) => statuses.Add(status) };
+            new Thread(() => { Thread.Sleep(500); deWu.showMessage("打印失败"); }).Start();
+
+            deWu.WaitPrintResult();
+            Thread.Sleep(9000);
+
+            Assert.Equal(new[] { false }, statuses);
         }
 
         [Theory]

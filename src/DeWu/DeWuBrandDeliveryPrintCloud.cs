@@ -61,6 +61,7 @@ namespace EWaybillPrintEx.DeWu
         public string Print(string printData,int nPrintType)
         {
             Open_ForJs();            
+            printFailed = false;
             // Runs a script in the page; the result comes back later, either through showMessage
             // or from the delayed success in WaitPrintResult.
             webBrowser.Document.InvokeScript("funTmsPrint", new object[] { printData, nPrintType });
@@ -89,12 +90,14 @@ namespace EWaybillPrintEx.DeWu
         /// </summary>
         private void InvokeScript()
         {
-            // No signal comes from the page on success, so success is assumed after 8 s.
+            // No signal comes from the page on success, so success is assumed after 8 s unless
+            // showMessage reported a failure.
             Thread.Sleep(8000);
             resetEventInvokeScript.Set();
-            // Runs on the worker thread even if showMessage already reported a failure, so the
-            // caller may get both a failure and a success.
-            printSuccessCallback(true, "", null);
+            if (!printFailed)
+            {
+                printSuccessCallback(true, "", null);
+            }
         }
         //加载供脚本调用的打印网页
         public void Open_ForJs()
@@ -114,10 +117,13 @@ namespace EWaybillPrintEx.DeWu
             }            
         }
         private AutoResetEvent resetEventInvokeScript = new AutoResetEvent(false);
+        // Static, as the page calls showMessage on the instance that first loaded it.
+        private static bool printFailed;
         public void showMessage(string msg)
         {            
             // Called by the page's script to end WaitPrintResult early and report a failure
             // message.
+            printFailed = true;
             resetEventInvokeScript.Set();                    
             printSuccessCallback(false, msg, null);            
         }

@@ -136,9 +136,8 @@ namespace EWaybillPrintEx.JingDong
                 {
                     if (jobj["success"] != null)
                     {
-                        // Compared as the text "true", which a JSON boolean produces through
-                        // ToString.
-                        if (jobj["success"].ToString() == "true")
+                        // Lowered first, as a JSON boolean true gives "True" through ToString.
+                        if (jobj["success"].ToString().ToLower() == "true")
                         {
                             List<string> previewAddress = new List<string>();
                             // code is read without a null check; a missing code throws and is

@@ -153,6 +153,13 @@ namespace EWaybillPrintEx.VIPJIT
                 {
                     exUrl = url;
                 }
+                //当有任何未观察到的异常存在时
+                System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            }
+            else if (_webSocket.State == WebSocketState.Open || _webSocket.State == WebSocketState.Connecting)
+            {
+                // The socket that the new one replaces is closed first.
+                _webSocket.Close();
             }
 
             //你要连接的websocket服务器地址,比如我这儿起的本地地址
@@ -162,10 +169,8 @@ namespace EWaybillPrintEx.VIPJIT
             //回调
             _webSocket.MessageReceived += onMessage;
 
-            //当有任何未观察到的异常存在时
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
-            // Each call builds a new socket and adds its handlers again; the global
-            // UnobservedTaskException handler is added once per call and accumulates.
+            // Each call builds a new socket with its own handlers; the global
+            // UnobservedTaskException handler is added once, with the first socket.
             if (_webSocket.State != WebSocketState.Connecting && _webSocket.State != WebSocketState.Open)
             {
                 _webSocket.Open();

@@ -144,6 +144,13 @@ namespace EWaybillPrintEx.VIPJITX
                 {
                     exUrl = url;
                 }
+                //当有任何未观察到的异常存在时
+                System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
+            }
+            else if (_webSocket.State == WebSocketState.Open || _webSocket.State == WebSocketState.Connecting)
+            {
+                // The socket that the new one replaces is closed first.
+                _webSocket.Close();
             }
 
             //你要连接的websocket服务器地址,比如我这儿起的本地地址
@@ -153,10 +160,8 @@ namespace EWaybillPrintEx.VIPJITX
             //回调
             _webSocket.MessageReceived += onMessage;
 
-            //当有任何未观察到的异常存在时
-            System.Threading.Tasks.TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
-            // Every call builds a fresh socket and registers another global
-            // UnobservedTaskException handler.
+            // Every call builds a fresh socket; the global UnobservedTaskException handler is
+            // registered once, with the first socket.
             if (_webSocket.State != WebSocketState.Connecting && _webSocket.State != WebSocketState.Open)
             {
                 _webSocket.Open();

@@ -76,7 +76,7 @@ namespace PrintComponent
                     JArray printData = request.SelectToken("parameters.printData") as JArray;
                     bool hasData = printData != null && printData.Count > 0;
                     bool preView = (string)request["orderType"] == "PRE_View";
-                    reply = new JObject { ["key"] = request["key"], ["status"] = "500", ["success"] = hasData ? "true" : "false", ["code"] = hasData && preView ? "8" : "2" };
+                    reply = new JObject { ["key"] = request["key"], ["status"] = "500", ["success"] = hasData, ["code"] = hasData && preView ? "8" : "2" };
                     reply["content"] = hasData && preView ? "preview/" + request["key"] + ".pdf" : "";
                     reply["message"] = hasData ? (preView ? "previewed " : "printed ") + printData.Count + " waybills" : "parameters.printData is missing or empty";
                     break;
