@@ -126,7 +126,7 @@ namespace EWaybillPrintEx.AiKuCun
                 _webSocket = new WebSocket(exUrl, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.None, 0);
                 _webSocket.Error += WebSocket_Error;//错误事件
                 _webSocket.MessageReceived += onMessage;//消息回调事件
-                TaskScheduler.UnobservedTaskException += new EventHandler<UnobservedTaskExceptionEventArgs>(TaskScheduler_UnobservedTaskException);//线程异常
+                TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;//线程异常
             }
             // Reopens only a socket that is neither connecting nor open, so repeated calls are
             // harmless.

@@ -74,7 +74,7 @@ namespace EWaybillPrintEx.DeWu
         {
                // Pumps UI messages every 100 ms so the page keeps running and can call showMessage
                // while this waits.
-               Thread thread = new Thread(new ThreadStart(InvokeScript));
+               Thread thread = new Thread(InvokeScript);
                 thread.Start();
                 // Reset runs after Start, so a Set that happens in between would be cleared; it is
                 // not reached in practice only because the worker first sleeps 8 s.

@@ -143,8 +143,7 @@ namespace EWaybillPrintEx.DouDian
 
                 _webSocket.MessageReceived += onMessage;
 
-                TaskScheduler.UnobservedTaskException +=
-                    new EventHandler<UnobservedTaskExceptionEventArgs>(TaskScheduler_UnobservedTaskException);
+                TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
             }
 
             if (_webSocket.State != WebSocketState.Connecting && _webSocket.State != WebSocketState.Open)

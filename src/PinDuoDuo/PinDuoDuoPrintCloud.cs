@@ -149,8 +149,7 @@ namespace EWaybillPrintEx.PinDuoDuo
 
                 _webSocket.MessageReceived += onMessage;
 
-                TaskScheduler.UnobservedTaskException +=
-                    new EventHandler<UnobservedTaskExceptionEventArgs>(TaskScheduler_UnobservedTaskException);
+                TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
             }
 
             if (_webSocket.State != WebSocketState.Connecting && _webSocket.State != WebSocketState.Open)

@@ -185,8 +185,7 @@ namespace EWaybillPrintEx.XiaoHongShu
 
                 // Subscribed only once, when the socket is created, so a single handler serves the
                 // process.
-                TaskScheduler.UnobservedTaskException +=
-                    new EventHandler<UnobservedTaskExceptionEventArgs>(TaskScheduler_UnobservedTaskException);
+                TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;
             }
 
             // Avoids a second Open on a socket that is already connecting or open.
