@@ -123,7 +123,7 @@ namespace EWaybillPrintEx.AiKuCun
                 {
                     exUrl = Url;
                 }
-                _webSocket = new WebSocket(exUrl, "", null, null, "", "", WebSocketVersion.None, null, System.Security.Authentication.SslProtocols.None, 0);
+                _webSocket = new WebSocket(exUrl);
                 _webSocket.Error += WebSocket_Error;//错误事件
                 _webSocket.MessageReceived += onMessage;//消息回调事件
                 TaskScheduler.UnobservedTaskException += TaskScheduler_UnobservedTaskException;//线程异常
