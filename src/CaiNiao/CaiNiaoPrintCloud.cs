@@ -21,12 +21,12 @@ namespace EWaybillPrintEx.CaiNiao
         /// Shared by every instance of this class; the callback last set receives all replies.
         /// </summary>
         private static WebSocket _webSocket;
-        private static CaiNiaoPrintCloud.PrintSuccessCallback _printSuccessCallback;
+        private static PrintSuccessCallback _printSuccessCallback;
 
         /// <summary>
         /// 回打接口
         /// </summary>
-        public CaiNiaoPrintCloud.PrintSuccessCallback printSuccessCallback
+        public PrintSuccessCallback printSuccessCallback
         {
             get
             {

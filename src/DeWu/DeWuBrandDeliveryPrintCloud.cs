@@ -110,7 +110,7 @@ namespace EWaybillPrintEx.DeWu
                 webBrowser.ScriptErrorsSuppressed = true;
                 // Loads a local HTML file relative to the application's base directory.
                 webBrowser.Url = new Uri(AppDomain.CurrentDomain.BaseDirectory + "Others/DeWuBrandDeliveryPrint.html");
-                if (!DeWuBrandDeliveryPrintCloud.CheckComplete(webBrowser))
+                if (!CheckComplete(webBrowser))
                 {
                     printSuccessCallback(false, "得物品牌直发打印组件加载失败!", null);
                 }

@@ -25,9 +25,9 @@ namespace EWaybillPrintEx.JingDong
         /// </summary>
         public bool isOpen = false;
 
-        static JingDongPrintCloud.PrintSuccessCallback _printSuccessCallback;
+        static PrintSuccessCallback _printSuccessCallback;
 
-        public JingDongPrintCloud.PrintSuccessCallback printSuccessCallback
+        public PrintSuccessCallback printSuccessCallback
         {
             get { return _printSuccessCallback; }
             set { _printSuccessCallback = value; }
