@@ -131,19 +131,19 @@ namespace EWaybillPrintEx.DeWu
         /// Waits up to about 201 × 20 ms ≈ 4 s, pumping messages, for the page to load; returns
         /// false on timeout.
         /// </summary>
-        public static bool CheckComplete(WebBrowser MyBrowser)
+        public static bool CheckComplete(WebBrowser browser)
         {
             Application.DoEvents();
-            int MyI = 200;
-            while ((MyBrowser.ReadyState != WebBrowserReadyState.Complete) && (MyI > (-1)))
+            int retries = 200;
+            while (browser.ReadyState != WebBrowserReadyState.Complete && retries > -1)
             {
                 Application.DoEvents();
-                MyI -= 1;
+                retries -= 1;
                 Thread.Sleep(20);
             }
-            // MyI stops at -1 after 201 failed checks; the final ReadyState test accepts a page
+            // retries stops at -1 after 201 failed checks; the final ReadyState test accepts a page
             // that finished loading on the last step.
-            if ((MyI <= -1) && MyBrowser.ReadyState != WebBrowserReadyState.Complete)
+            if (retries <= -1 && browser.ReadyState != WebBrowserReadyState.Complete)
                 return false;
             else
                 return true;
